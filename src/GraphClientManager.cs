@@ -79,6 +79,7 @@ namespace ExchangeAuthentication.Managers
                 // against that step, and the catch then resets Application_Create to false.
                 IniFileBuilder.Status_Step = Messages.SetPermissions;
 
+                await _CreateServicePrincipal(application.AppId);
                 await permissionsManager.AddGrants(application.AppId, application.RequiredResourceAccess);
 
                 Utility.log("INFO\tPermessi assegnati correttamente all'applicazione " + application.DisplayName);

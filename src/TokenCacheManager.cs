@@ -85,7 +85,9 @@ namespace ExchangeAuthentication.Managers
         {
             var builder = PublicClientApplicationBuilder.Create(generalClientID);
             builder.WithDefaultRedirectUri();
-            return builder.Build();
+            var client = builder.Build();
+            TokenCacheHelper.Bind(client.UserTokenCache);
+            return client;
         }
 
         /// <summary>
@@ -115,13 +117,13 @@ namespace ExchangeAuthentication.Managers
     public static class TokenCacheHelper
     {
         /// <summary>
-        /// Serializes reads and writes of the cache file between the two callbacks.
+        /// Serializes the writes of the cache file.
         /// </summary>
         private static readonly object FileLock = new object();
         private static readonly string cacheFilePath = @"C:\ProgramData\IxlebexBackup\Logs\M365Auth\M365AuthTokenCache.txt";
         /// <summary>
         /// Once bound, MSAL calls BeforeAccess before each cache operation and AfterAccess after
-        /// it, so the file is loaded and saved around every token request.
+        /// it, so the file is saved after every token request that changes the cache.
         /// </summary>
         public static void Bind(ITokenCache tokenCache)
         {
@@ -131,16 +133,8 @@ namespace ExchangeAuthentication.Managers
 
         private static void BeforeAccessNotification(TokenCacheNotificationArgs args)
         {
-            lock (FileLock)
-            {
-                // With no file yet, the cache starts empty.
-                if (File.Exists(cacheFilePath))
-                {
-                    byte[] data = File.ReadAllBytes(cacheFilePath);
-                    args.TokenCache.DeserializeMsalV3(data);
-                }
-
-            }
+            // The file holds only the two token strings that AfterAccess writes, not a cache that
+            // MSAL can load, so the cache starts empty at each run.
         }
 
         private static void AfterAccessNotification(TokenCacheNotificationArgs args)
@@ -168,8 +162,7 @@ namespace ExchangeAuthentication.Managers
         }
         /// <summary>
         /// Any exception, such as a missing AccessToken property, is caught and gives (null, null).
-        /// On success both values come from ExtractTokenFromCacheItems, which replaces the values
-        /// read before it.
+        /// On success both values come from ExtractTokenFromCacheItems.
         /// </summary>
         public static (string AccessToken, string RefreshToken) ExtractTokensFromJson(string json)
         {
@@ -178,13 +171,8 @@ namespace ExchangeAuthentication.Managers
             {
                 JObject jsonObject = JObject.Parse(json);
 
-                string accessToken = jsonObject["AccessToken"]?.Value<string>() ?? "";
-                string refreshToken = jsonObject["RefreshToken"]?.Value<string>() ?? "";
-
-                string AccessTK = jsonObject["AccessToken"].Children()[0].Value<string>() ?? "";
-
-                accessToken = ExtractTokenFromCacheItems(jsonObject, "AccessToken");
-                refreshToken = ExtractTokenFromCacheItems(jsonObject, "RefreshToken");
+                string accessToken = ExtractTokenFromCacheItems(jsonObject, "AccessToken");
+                string refreshToken = ExtractTokenFromCacheItems(jsonObject, "RefreshToken");
 
                 return (accessToken, refreshToken);
             }
