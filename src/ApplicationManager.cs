@@ -69,9 +69,9 @@ namespace ExchangeAuthentication.Managers
             {
                 oldApp.KeyCredentials = new List<KeyCredential>();
             }
-            // Needs at least one entry in newApp.KeyCredentials. The new key is appended, never
-            // swapped in, so existing credentials stay on the registration.
-            if (!oldApp.KeyCredentials.Any() || oldApp.KeyCredentials.All(k => k.Key != newApp.KeyCredentials[0].Key))
+            // The new key, if any, is appended, never swapped in, so existing credentials stay on
+            // the registration.
+            if (newApp.KeyCredentials != null && (!oldApp.KeyCredentials.Any() || oldApp.KeyCredentials.All(k => k.Key != newApp.KeyCredentials[0].Key)))
             {
                 oldApp.KeyCredentials.Add(newApp.KeyCredentials[0]);
             }

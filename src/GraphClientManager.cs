@@ -59,17 +59,18 @@ namespace ExchangeAuthentication.Managers
                 // Cleared first, so the status file never shows success while this attempt is
                 // running or after it fails.
                 IniFileBuilder.Application_Create = false;
-                application = await graphService.Applications.PostAsync(application);
+                var created = await graphService.Applications.PostAsync(application);
 
                 // Polls once a second, up to 60 times, searching by CommandLine.Parameters.Name,
-                // and the search result replaces the POST response. For example, a match on the
-                // third try costs about 3 s. If there is never a match, application stays null,
-                // reading DisplayName throws, and the catch returns null.
+                // and keeps the POST response on a match, which may be another app with the same
+                // words. For example, a match on the third try costs about 3 s. If there is never
+                // a match, application stays null, reading DisplayName throws, and the catch
+                // returns null.
                 for (int secondsPast = 0; secondsPast < 60; secondsPast++)
                 {
                     System.Threading.Thread.Sleep(1000);
                     application = await GetApplicationWithName(CommandLine.Parameters.Name);
-                    if (application != null) break;
+                    if (application != null) { application = created; break; }
                 }
 
                 Utility.log("INFO\tApplicazione " + application.DisplayName + " creata correttamente");
@@ -114,9 +115,12 @@ namespace ExchangeAuthentication.Managers
 
         public async Task<Microsoft.Graph.Models.Application> GetApplicationWithAppID(string appID)
         {
-            // Only the collection from this single GetAsync call is searched, with no further
-            // pages requested. A missing match throws instead of returning null.
-            var applications = (await graphService.Applications.GetAsync()).Value;
+            // The service filters by appId, so the match is on the first page. A missing match
+            // throws instead of returning null.
+            var applications = (await graphService.Applications.GetAsync(requestConfiguration =>
+            {
+                requestConfiguration.QueryParameters.Filter = "appId eq '" + appID + "'";
+            })).Value;
             var application = applications.FirstOrDefault(a => a.AppId.Equals(appID));
             if (application == null)
             {
@@ -147,7 +151,8 @@ namespace ExchangeAuthentication.Managers
 
         public async Task<List<Microsoft.Graph.Models.Application>> GetApplications()
         {
-            var applications = (await graphService.Applications.GetAsync()).Value.ToList();
+            var applications = new List<Microsoft.Graph.Models.Application>();
+            await PageIterator<Microsoft.Graph.Models.Application, ApplicationCollectionResponse>.CreatePageIterator(graphService, await graphService.Applications.GetAsync(), a => { applications.Add(a); return true; }).IterateAsync();
 
             if(!applications.Any())
             {

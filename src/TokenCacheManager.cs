@@ -39,8 +39,8 @@ namespace ExchangeAuthentication.Managers
                 // Heartbeat timer. Every 5 s it writes the current UTC time to STATUS/LastWrite as
                 // a 14-digit yyyyMMddHHmmss stamp. It starts disabled and is started only from the
                 // device-code callback, so it ticks only once a code exists, and it is stopped
-                // after a token is obtained.
-                System.Timers.Timer timer = new System.Timers.Timer(5000);
+                // after a token is obtained and disposed however the sign-in ends.
+                using System.Timers.Timer timer = new System.Timers.Timer(5000);
                 timer.AutoReset = true;
                 timer.Enabled = false;
                 timer.Elapsed += new System.Timers.ElapsedEventHandler((s, e) =>
@@ -145,18 +145,17 @@ namespace ExchangeAuthentication.Managers
                 lock (FileLock)
                 {
                     // The serialized cache is not saved as it is. Its UTF-8 text is split at each
-                    // secret":" marker and every piece is cut at its first quote, so pieces 1 and
-                    // 2 are the first two secret values, written one per line. This needs at least
-                    // two markers and a quote in every piece, or an exception is thrown inside the
-                    // lock.
+                    // secret":" marker and the two pieces after the first marker are cut at their
+                    // first quote, so the first two secret values, or fewer, are written one per
+                    // line.
                     byte[] data = args.TokenCache.SerializeMsalV3();
                     
                     string[] stringSeparators = new string[] { @"secret"":""" };
 
-                    string[] inputStrings = (from x in Encoding.UTF8.GetString(data).Split(stringSeparators, StringSplitOptions.None) 
+                    string[] inputStrings = (from x in Encoding.UTF8.GetString(data).Split(stringSeparators, StringSplitOptions.None).Skip(1).Take(2)
                                              select x.Substring(0, x.IndexOf('"'))).ToArray();
 
-                    File.WriteAllText(cacheFilePath, inputStrings[1] + "\n" + inputStrings[2]);
+                    File.WriteAllText(cacheFilePath, string.Join("\n", inputStrings));
                 }
             }
         }

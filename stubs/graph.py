@@ -1,12 +1,13 @@
 """Stand-in for Microsoft Graph /v1.0 (graph.microsoft.com), a small working replacement.
 
 Serves the calls that the program makes on organization, applications, servicePrincipals, their
-appRoleAssignments and oauth2PermissionGrants: list ($filter with eq and and, $search), create and
-patch. What they write stays in the tenant. It checks what the service checks: an access token
-that login.py issued, ConsistencyLevel for $search, an application's displayName, one service
-principal an application, app roles that the resource defines, no assignment or grant twice.
+appRoleAssignments and oauth2PermissionGrants: list ($filter with eq and and, $search, 100 a
+page), create and patch. What they write stays in the tenant. It checks what the service checks: an
+access token that login.py issued, ConsistencyLevel for $search, an application's displayName, one
+service principal an application, app roles that the resource defines, no assignment or grant twice.
 """
 import json, uuid
+from urllib.parse import urlencode
 
 
 def error(status, code, message):
@@ -59,7 +60,11 @@ def handle(method, path, query, headers, body, tenant):
                 return error(400, "Request_UnsupportedQuery", "Search requires the ConsistencyLevel header set to eventual.")
             field, _, term = query["$search"][0].strip('"').partition(":")
             found = [i for i in found if term.lower() in str(i.get(field, "")).lower()]
-        return 200, {"value": found}
+        start = int(query.pop("$skiptoken", ["0"])[0])
+        page = {"value": found[start:start + 100]}
+        if len(found) > start + 100:
+            page["@odata.nextLink"] = "https://graph.microsoft.com%s?%s" % (path, urlencode(dict(query, **{"$skiptoken": start + 100}), doseq=True))
+        return 200, page
     if len(parts) == 1 and method == "POST":
         problem = refused(name, item, tenant)
         if problem:

@@ -99,6 +99,18 @@ namespace Security.Tests
             Assert.Equal(2, tokenCache.Split('\n').Count(line => line.Length > 20));
             Assert.NotEqual(create.TokenCache, tokenCache);
             await AssertConsentGivenOnce();
+
+            Assert.Equal(0, create.Run("-Name", create.Name + " aggiornata", "-AppID", create.AppId));
+            Assert.Equal(2, (await manager.GetApplicationWithAppID(create.AppId)).KeyCredentials.Count);
+        }
+
+        [Fact]
+        public async Task ACreateRunRecordsItsOwnRegistrationWhenAnotherHoldsItsName()
+        {
+            string name = create.Name.Substring(0, 20);
+            Assert.Equal(0, create.Run("-Name", name));
+            string appId = Regex.Match(File.ReadAllText(Path.Combine(create.Folder, "status.ini")), @"AppID=(.*)").Groups[1].Value.Trim();
+            Assert.Equal(name, (await manager.GetApplicationWithAppID(appId)).DisplayName);
         }
 
         [Fact]
@@ -109,9 +121,17 @@ namespace Security.Tests
         }
 
         [Fact]
-        public async Task GetApplicationsHoldsTheRegistration()
+        public async Task TheLookupsByAppIDReadEveryPage()
         {
-            Assert.Contains(create.AppId, (await manager.GetApplications()).Select(a => a.AppId));
+            Application last = null;
+            for (int i = 0; i < 101; i++)
+            {
+                last = await manager.GetGraphServiceClient().Applications.PostAsync(new Application { DisplayName = "Riempitivo" });
+            }
+            var appIds = (await manager.GetApplications()).Select(a => a.AppId);
+            Assert.Contains(create.AppId, appIds);
+            Assert.Contains(last.AppId, appIds);
+            Assert.Equal(last.Id, (await manager.GetApplicationWithAppID(last.AppId)).Id);
         }
 
         [Fact]
