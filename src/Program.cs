@@ -18,7 +18,7 @@ namespace ExchangeAuthentication
             Utility.ini = new IniFile(CommandLine.Parameters.Inifilename);
             try
             {
-                Utility.accessToken = await LoginManager.GetTokenFromAzureADD();
+                Utility.accessToken = await LoginManager.GetTokenFromAzureAD();
                 var graphClientManager = new GraphClientManager();
                 var application = ApplicationManager.CreateApplicationWithCommandLineParameters();
                 if (CommandLine.Parameters.AppID == "")

@@ -1,5 +1,5 @@
 /*
- * Handles the operator's sign-in and the token cache on disk. GetTokenFromAzureADD runs a
+ * Handles the operator's sign-in and the token cache on disk. GetTokenFromAzureAD runs a
  * device-code flow, writing the code and verification URL into the status file and keeping a
  * heartbeat timestamp fresh while the operator signs in. GetAccessToken instead runs an
  * interactive browser sign-in against a given tenant and app. TokenCacheHelper attaches
@@ -23,7 +23,7 @@ namespace ExchangeAuthentication.Managers
         /// registration of its own.
         /// </summary>
         private static readonly string generalClientID = "04b07795-8ddb-461a-bbee-02f9e1bf7b46";
-        public static async Task<string> GetTokenFromAzureADD()
+        public static async Task<string> GetTokenFromAzureAD()
         {
             try
             {
@@ -33,7 +33,7 @@ namespace ExchangeAuthentication.Managers
                 Utilities.IniFileBuilder.Authentication_Url = "";
                 Utilities.IniFileBuilder.Authentication_Result = false;
 
-                var client = _CreatePubliClientApplication();
+                var client = _CreatePublicClientApplication();
                 Utilities.IniFileBuilder.Status_Step = Utilities.Messages.AuthWithDeviceCode;
 
                 // Heartbeat timer. Every 5 s it writes the current UTC time to STATUS/LastWrite as
@@ -81,7 +81,7 @@ namespace ExchangeAuthentication.Managers
             }
         }
         
-        private static IPublicClientApplication _CreatePubliClientApplication()
+        private static IPublicClientApplication _CreatePublicClientApplication()
         {
             var builder = PublicClientApplicationBuilder.Create(generalClientID);
             builder.WithDefaultRedirectUri();
