@@ -21,7 +21,6 @@ using System.Threading;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Kiota.Abstractions.Authentication;
 using System.Net.Http;
-using ExchangeAuthentication.Utilities;
 
 namespace ExchangeAuthentication.Managers
 {

@@ -67,8 +67,7 @@ namespace ExchangeAuthentication.Managers
                 Utilities.Utility.log("INFO\tAutenticazione riuscita.");
                 timer.Stop();
                 Utilities.IniFileBuilder.Authentication_Result = true;
-                var accessToken = authResult.AccessToken;
-                return accessToken;
+                return authResult.AccessToken;
             }
             catch (Exception ex)
             {
